@@ -10,6 +10,7 @@ namespace binpaste
     {
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             if (args.Length < 1)
             {
                 Console.WriteLine("binpaste aaa.bin bbb.bin start [length]      (cut bbb from aaa)");
@@ -82,7 +83,7 @@ namespace binpaste
                 {
                     // With three arguments the cut runs from start to end of file. For example, a
                     // 100-byte file with start 0x20 (32) writes 68 bytes.
-                    CutBin(args[1], StrToVal2(args[2]), InSize - StrToVal(args[2]));
+                    CutBin(args[1], StrToVal2(args[2]), InSize - StrToVal2(args[2]));
                 }
             }
             else if (args.Length == 4)
@@ -343,8 +344,7 @@ namespace binpaste
                 s1 = Regex.Match(s, @"'(.+)'").Groups[1].Value;
             }
             if (s1 == "") { return "''"; }
-            // The bytes come from the whole argument s, not only the captured s1.
-            byte[] bytes = Encoding.GetEncoding("shift_jis").GetBytes(s);
+            byte[] bytes = Encoding.GetEncoding("shift_jis").GetBytes(s1);
             for (int i = 0; i < bytes.Length; i++)
             {
                 s2 += bytes[i].ToString("X2");

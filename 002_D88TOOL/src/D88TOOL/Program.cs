@@ -19,6 +19,7 @@ namespace D88TOOL
         const int SectorN = 1;
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Match m;
             // This check must come before the five/six-argument write branch and the six-argument
             // cut-out branch. Six arguments are routed by keyword: "-EXPAND" in args[1] comes
@@ -462,7 +463,7 @@ namespace D88TOOL
             int fatpos = 0;
             while (sectotal > 0)
             {
-                fatpos = trkno * 2 + secno / 8;
+                fatpos = trkno * 2 + (secno - 1) / 8;
                 FAT[fatpos] = 0xfe;
                 secno++;
                 sectotal--;
@@ -1330,9 +1331,8 @@ namespace D88TOOL
             {
                 if (Dir[i * 16] != 0X00 && Dir[i * 16] != 0XFF)
                 {
-                    // Shows the 9 stored name bytes as "NNNNNN.EEE". The display buffer is 11
-                    // bytes, so its last byte stays 0.
-                    byte[] enFileName = new byte[11];
+                    // Shows the 9 stored name bytes as "NNNNNN.EEE" in a 10-byte display buffer.
+                    byte[] enFileName = new byte[10];
                     Array.Copy(Dir, i * 16, enFileName, 0, 6);
                     enFileName[6] = 0x2e; // .
                     Array.Copy(Dir, i * 16 + 6, enFileName, 7, 3);

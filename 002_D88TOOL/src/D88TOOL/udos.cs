@@ -349,7 +349,7 @@ namespace D88TOOL
                 // of any characters and ? a single character.
                 string pattern = Regex.Escape(ShortName);
                 pattern = pattern.Replace(@"\*", ".*?");
-                pattern = pattern.Replace(@"\?", ".");
+                pattern = "^" + pattern.Replace(@"\?", ".") + "$";
                 for (int fc = 0; fc < FileCount; fc++)
                 {
                     Match r = Regex.Match(DS[fc].FileName.Replace(" ", ""), pattern);
@@ -492,7 +492,7 @@ namespace D88TOOL
         {
             // The trailing separator keeps a sibling such as C:\out2 from passing as inside
             // C:\out. Case is ignored, as in Windows paths.
-            string root = baseDir.EndsWith("\\") ? baseDir : baseDir + "\\";
+            string root = baseDir.EndsWith(Path.DirectorySeparatorChar) ? baseDir : baseDir + Path.DirectorySeparatorChar;
             return path.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
         private static string[] Search(string dir, string file)
@@ -711,7 +711,7 @@ namespace D88TOOL
                 {
                     // Names come from the disk. GetFullPath resolves any .. or rooted form, and
                     // the check below refuses results outside DirName.
-                    OutPath = Path.GetFullPath(DirName + "\\" + DS[fc].FileName.Replace(" ", ""));
+                    OutPath = Path.GetFullPath(DirName + Path.DirectorySeparatorChar + DS[fc].FileName.Replace(" ", ""));
                 }
                 catch
                 {

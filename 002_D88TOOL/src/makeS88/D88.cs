@@ -1,6 +1,6 @@
 using System;
 
-namespace makeS88
+namespace D88CS
 {
 	/// <summary>
 	/// D88 の概要の説明です。
@@ -16,6 +16,9 @@ namespace makeS88
 		public static int SectorStart;
 		public static int TrackEnd;
 		public static int SectorEnd;
+		// D88WriteAllByte が次に書き込むトラック・セクタ
+		public static int NextTrack;
+		public static int NextSector;
 
 		public enum DiskType
 		{
@@ -305,6 +308,31 @@ namespace makeS88
 		}
 
 		/// <summary>
+		/// D88内指定ディスクの面数を調べる(2Dは奇数番目のトラックポインタに裏面を置く)
+		/// </summary>
+		/// <returns>面数、-1エラー</returns>
+		//byte[] SrcDsk D88イメージ
+		//int Disk          ディスク番号(1から)
+		public static int D88GetSideCount(ref byte[] SrcDsk, int Disk)
+		{
+			int offset = D88GetDiskOffset(ref SrcDsk, Disk);
+			if(offset == -1)
+			{
+				// ディスクが無いので -1
+				return -1;
+			}
+
+			for(int i = 1;i < 164;i += 2)
+			{
+				if(BitConverter.ToUInt32(SrcDsk, offset + 0x20 + (4 * i)) != 0x00000000)
+				{
+					return 2;
+				}
+			}
+			return 1;
+		}
+
+		/// <summary>
 		/// D88内指定ディスクのトラック位置から何セクタ取得できるか調べる
 		/// </summary>
 		/// <returns>何セクタあるか、-1エラー</returns>
@@ -393,7 +421,8 @@ namespace makeS88
 		//int Track         トラック番号(0から)
 		//int Sector        セクタ番号(1から)
 		//int D88Type       D88のタイプ
-		public static int D88GetSector(ref byte[] SrcDsk, int Disk, int Track, int Sector, int D88Type)
+		//int NSize         セクタのN(-1:問わない)
+		public static int D88GetSector(ref byte[] SrcDsk, int Disk, int Track, int Sector, int D88Type, int NSize)
 		{
 			int offset = 0;
 			int disksize;
@@ -464,7 +493,7 @@ namespace makeS88
 				samplesize = SrcDsk[samplestart + 14] + (SrcDsk[samplestart + 15] << 8) + 0x10;
 
 				// 指定セクタだったら
-				if(SrcDsk[samplestart + 2] == Sector)
+				if(SrcDsk[samplestart + 2] == Sector && (NSize == -1 || SrcDsk[samplestart + 3] == NSize))
 				{
 					// 指定セクタがデータ領域を超えてたらエラー
 					if((int)(samplestart + samplesize) > (offset + disksize))
@@ -502,7 +531,8 @@ namespace makeS88
 		//int Track         トラック番号(0から)
 		//int Sector        セクタ番号(1から)
 		//int D88Type       D88のタイプ
-		public static int D88GetSectorSize(ref byte[] SrcDsk, int Disk, int Track, int Sector, int D88Type)
+		//int NSize         セクタのN(-1:問わない)
+		public static int D88GetSectorSize(ref byte[] SrcDsk, int Disk, int Track, int Sector, int D88Type, int NSize)
 		{
 			int ssize = 0;
 			int sofs;
@@ -519,7 +549,7 @@ namespace makeS88
 			}
 
 			// セクタ位置を取得する
-			sofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type);
+			sofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type, NSize);
 			if(sofs == -1)
 			{
 				// セクタ位置が取得出来なかった
@@ -559,7 +589,8 @@ namespace makeS88
 				int Disk,			// ディスク番号(1から)
 				int Track,			// トラック番号(0から
 				int Sector,			// セクタ番号(1から)
-				int D88Type			// D88のタイプ
+				int D88Type,		// D88のタイプ
+				int NSize			// セクタのN(-1:問わない)
 			)
 		{
 			int TrackNumMax;		// 全トラック数
@@ -619,9 +650,9 @@ namespace makeS88
 			while(WriteFileSize < infile.Length)
 			{
 				// トラック内の書き込み開始オフセットを取得する
-				csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type);
+				csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type, NSize);
 				// セクタのサイズを取得
-				WriteSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type);
+				WriteSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type, NSize);
 				// トラック内のセクタ数を取得
 				SecNum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
 				if(csofs == -1 || WriteSize == -1 || SecNum == -1)
@@ -678,6 +709,9 @@ namespace makeS88
 
 			}
 
+			// 書き込み情報（次の書き込み位置）
+			NextTrack = Track;
+			NextSector = Sector;
 			return true;
 		}
 
@@ -750,9 +784,9 @@ namespace makeS88
 
 			// トラック内のセクタに書き込む
 			//トラック内の書き込み開始オフセットを取得する
-			csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type);
+			csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type, -1);
 			// セクタのサイズを取得
-			WriteSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type);
+			WriteSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type, -1);
 			// トラック内のセクタ数を取得
 			SecNum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
 			// The base offset must lie inside the first sector's data, so WriteOfs equal to or
@@ -797,9 +831,9 @@ namespace makeS88
 			while(WriteFileSize < inputsize)
 			{
 				// トラック内の書き込み開始オフセットを取得する
-				csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type);
+				csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type, -1);
 				// セクタのサイズを取得
-				WriteSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type);
+				WriteSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type, -1);
 				// トラック内のセクタ数を取得
 				SecNum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
 				if(csofs == -1 || WriteSize == -1 || SecNum == -1)
@@ -853,6 +887,136 @@ namespace makeS88
 				}
 
 			}
+			return true;
+		}
+
+		/// <summary>
+		/// D88内指定ディスク・トラック・セクタからバイナリを読み出す
+		/// </summary>
+		/// <returns>読み出したバイナリ、読めなければ空の配列</returns>
+		public static byte[] D88ReadSectorContents
+			(
+				byte[] SrcDsk,		// D88イメージ
+				int Disk,			// ディスク番号(1から)
+				int Track,			// トラック番号(0から
+				int Sector,			// セクタ番号(1から)
+				int D88Type,		// D88のタイプ
+				int NSize,			// セクタのN(-1:問わない)
+				int Length			// 読み出すサイズ
+			)
+		{
+			byte[] outfile = new byte[Length];
+			int ReadFileSize = 0;	// 読み出したサイズ
+
+			while(ReadFileSize < Length)
+			{
+				int csofs = D88GetSector(ref SrcDsk, Disk, Track, Sector, D88Type, NSize);
+				int ReadSize = D88GetSectorSize(ref SrcDsk, Disk, Track, Sector, D88Type, NSize);
+				int SecNum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
+				if(csofs == -1 || ReadSize == -1 || SecNum == -1)
+				{
+					// セクタが無い・ディスクが終わった
+					return new byte[0];
+				}
+
+				if(ReadSize > Length - ReadFileSize)
+				{
+					ReadSize = Length - ReadFileSize;
+				}
+				Array.Copy(SrcDsk, csofs + 0x10/* セクタヘッダー分ずらす */, outfile, ReadFileSize, ReadSize);
+				ReadFileSize += ReadSize;
+
+				// 次のセクタに
+				Sector++;
+				if(Sector > SecNum)
+				{
+					// 次のトラックに移動
+					Sector = 1;
+					Track++;
+				}
+			}
+			return outfile;
+		}
+
+		/// <summary>
+		/// D88内指定ディスクのトラックを SecCount セクタ・N=NSize で作り直す
+		/// </summary>
+		/// <returns>処理結果</returns>
+		public static bool ExpandTrack
+			(
+				ref byte[] SrcDsk,	// D88イメージ
+				int Disk,			// ディスク番号(1から)
+				int Track,			// トラック番号(0から
+				int SecCount,		// 新しいセクタ数
+				int D88Type,		// D88のタイプ
+				int NSize			// 新しいセクタのN
+			)
+		{
+			int offset = D88GetDiskOffset(ref SrcDsk, Disk);
+			int disksize = D88GetDiskSize(ref SrcDsk, Disk);
+			int secnum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
+			if(offset == -1 || disksize == -1 || secnum == -1 || SecCount < 1 || NSize < 0)
+			{
+				return false;
+			}
+
+			int interval = (D88Type == 0x60 || D88Type == 0x66) ? 8 : 4;
+			int trackstart = (int)BitConverter.ToUInt32(SrcDsk, offset + 0x20 + (Track * interval));
+
+			// 今のトラックの長さ(ヘッダー込み)
+			int oldsize = 0;
+			for(int i = 0;i < secnum;i++)
+			{
+				if(trackstart + oldsize + 15 >= disksize)
+				{
+					return false;
+				}
+				oldsize += SrcDsk[offset + trackstart + oldsize + 14] + (SrcDsk[offset + trackstart + oldsize + 15] << 8) + 0x10;
+			}
+			if(trackstart + oldsize > disksize)
+			{
+				return false;
+			}
+
+			// 新しいトラックを作る(ヘッダーは元の先頭セクタを写す)
+			int datasize = 128 << NSize;
+			byte[] newtrack = new byte[SecCount * (datasize + 0x10)];
+			for(int i = 0;i < SecCount;i++)
+			{
+				int p = i * (datasize + 0x10);
+				Array.Copy(SrcDsk, offset + trackstart, newtrack, p, 0x10);
+				newtrack[p + 2] = (byte)(i + 1);
+				newtrack[p + 3] = (byte)NSize;
+				newtrack[p + 4] = (byte)(SecCount & 0xff);
+				newtrack[p + 5] = (byte)(SecCount >> 8);
+				newtrack[p + 14] = (byte)(datasize & 0xff);
+				newtrack[p + 15] = (byte)(datasize >> 8);
+				for(int j = 0;j < datasize;j++)
+				{
+					newtrack[p + 0x10 + j] = 0xff;
+				}
+			}
+
+			// トラックを差し替えて、後ろをずらす
+			int diff = newtrack.Length - oldsize;
+			byte[] outbuf = new byte[SrcDsk.Length + diff];
+			Array.Copy(SrcDsk, 0, outbuf, 0, offset + trackstart);
+			Array.Copy(newtrack, 0, outbuf, offset + trackstart, newtrack.Length);
+			Array.Copy(SrcDsk, offset + trackstart + oldsize, outbuf, offset + trackstart + newtrack.Length, SrcDsk.Length - (offset + trackstart + oldsize));
+
+			// このトラックより後ろのトラックポインタとディスクサイズを直す
+			for(int i = 0;i < 164;i++)
+			{
+				int ptr = offset + 0x20 + (4 * i);
+				uint t = BitConverter.ToUInt32(outbuf, ptr);
+				if(t > trackstart)
+				{
+					Array.Copy(BitConverter.GetBytes((uint)(t + diff)), 0, outbuf, ptr, 4);
+				}
+			}
+			Array.Copy(BitConverter.GetBytes((uint)(disksize + diff)), 0, outbuf, offset + 0x1c, 4);
+
+			SrcDsk = outbuf;
 			return true;
 		}
 
