@@ -1,11 +1,14 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
 
-public class BinpasteTests
+public class BinpasteTests : IDisposable
 {
     readonly Cli B = new Cli("binpaste");
+
+    public void Dispose() => Directory.Delete(B.Dir, true);
 
     Cli With(string text)
     {

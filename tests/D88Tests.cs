@@ -1,12 +1,15 @@
 using System;
+using System.IO;
 using System.Linq;
 using D88CS;
 using Xunit;
 
 /// <summary>The D88 library called directly, on images d88tool made.</summary>
-public class D88Tests
+public class D88Tests : IDisposable
 {
     readonly Cli D = new Cli("D88TOOL");
+
+    public void Dispose() => Directory.Delete(D.Dir, true);
 
     static int Header(int track, int sector) => 688 + 4352 * track + (sector - 1) * 272;
 

@@ -4,9 +4,11 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-public class D88ToolTests
+public class D88ToolTests : IDisposable
 {
     readonly Cli D = new Cli("D88TOOL");
+
+    public void Dispose() => Directory.Delete(D.Dir, true);
 
     /// <summary>Where a sector's data starts in an image d88tool made: 16 sectors of 16 + 256 bytes a track.</summary>
     static int Data(int track, int sector) => 688 + 4352 * track + (sector - 1) * 272 + 16;
