@@ -182,6 +182,7 @@ public class BinpasteTests : IDisposable
     [InlineData("[insert] file not found.", "a.bin", "none.bin", "-i", "0")]
     [InlineData("[xorbin] invalid xor value.", "a.bin", "-x", "256", "0")]
     [InlineData("a.bin not found.", "a.bin", "-ln")]
+    [InlineData("invalid option.", "a.bin")]
     public void ErrorsLeaveTheFileAlone(string message, params string[] args)
     {
         if (message != "a.bin not found.") B.Write("a.bin", "ABCD");

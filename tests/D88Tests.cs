@@ -82,8 +82,8 @@ public class D88Tests : IDisposable
         Assert.Equal((1, 2, 3), (D88.NextTrack, D88.NextSector, D88.SectorTotal));
         Assert.Equal((1, 1), (D88.TrackEnd, D88.SectorEnd));
         Assert.Equal(data, D88.D88ReadSectorContents(img, 1, 0, 15, 0x00, 1, 600));
-        Assert.True(D88.D88WriteAllByte(ref img, ref data, 1, 79, 16, 0x00, -1));
-        Assert.Equal((80, 1), (D88.NextTrack, D88.NextSector));
+        // Data that runs past the last track is a failed write.
+        Assert.False(D88.D88WriteAllByte(ref img, ref data, 1, 79, 16, 0x00, -1));
         Assert.Empty(D88.D88ReadSectorContents(img, 1, 79, 16, 0x00, -1, 600));
         Assert.Empty(D88.D88ReadSectorContents(img, 1, 0, 17, 0x00, -1, 1));
     }

@@ -125,6 +125,17 @@ public class D88ToolTests : IDisposable
         Assert.Equal(Cli.Pattern(100, 1), D.Read("out.bin").Skip(4));
     }
 
+    [Fact]
+    public void BasicSaveStopsWhenAClusterCannotBeWritten()
+    {
+        Disk("-1dbas");
+        D.Run("disk.d88", "-expand", "0", "0", "16", "2");
+        var img = D.Read("disk.d88");
+        D.Write("x.bin", Cli.Pattern(300));
+        Assert.Contains("書き込みに失敗しました.", D.Run("disk.d88", "x.bin", "-bin", "0").Out);
+        Assert.Equal(img, D.Read("disk.d88"));
+    }
+
     [Theory]
     [InlineData("-1d")]
     [InlineData("-1dd")]
@@ -246,6 +257,12 @@ public class D88ToolTests : IDisposable
         Assert.StartsWith("B       .BIN       10   1   1    1\nA       .BIN      300   1   2    2\n", D.Run("disk.d88", "-ul").Out);
         var img = D.Read("disk.d88");
         Assert.Equal(Cli.Pattern(256, 9), img.Skip(Data(1, 2)).Take(256));
+
+        // An entry whose data cannot be read stops the add before anything is written.
+        img[Data(0, 12) + 14] = 50;
+        D.Write("disk.d88", img);
+        Assert.Contains("disk.d88 読み込みできませんでした.", D.Run("disk.d88", "a.bin", "-ua").Out);
+        Assert.Equal(img, D.Read("disk.d88"));
     }
 
     [Fact]

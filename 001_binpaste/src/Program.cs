@@ -47,8 +47,8 @@ namespace binpaste
                 return;
             }
             FileInfo fi = new FileInfo(InBin);
-            // The 0x20000000 (512 MiB) cap keeps the file size and the sums of offsets and lengths
-            // below int.MaxValue, so the narrowing cast below cannot overflow.
+            // The 0x20000000 (512 MiB) cap keeps the file size below int.MaxValue, so the narrowing
+            // cast below cannot overflow.
             if (fi.Length > 536870912)
             {
                 Console.WriteLine("cannot handle over 0x20000000 bytes.");
@@ -56,7 +56,7 @@ namespace binpaste
             }
             InSize = (int)fi.Length;
 
-            if ((args.Length==2)&(args[1].ToLower()=="-ln"))
+            if ((args.Length==2)&&(args[1].ToLower()=="-ln"))
             {
                 GetLength();
                 return;
@@ -257,7 +257,7 @@ namespace binpaste
             string s="";
             if (s2.Length == 1) return s;
             int endadr = StrToVal(s2.Substring(1));
-            int start = StrToVal(s1);
+            int start = StrToVal2(s1);
             if ((endadr == -1) || (start == -1)) return s; 
             if (start > endadr) return s;
             int len = endadr - start + 1;
@@ -383,9 +383,9 @@ namespace binpaste
             {
                 Console.WriteLine("[bincut] invalid start position."); return;
             }
-            // Start + BinLength cannot overflow, since both are non-negative and InSize is capped
-            // at 0x20000000 while each value is below 2^31.
-            if (Start + BinLength > InSize)
+            // Compared as InSize - Start, since Start + BinLength can overflow for lengths near
+            // 0x7FFFFFFF.
+            if (BinLength > InSize - Start)
             {
                 Console.WriteLine("[bincut] invalid length."); return;
             }
@@ -557,7 +557,7 @@ namespace binpaste
             Array.Copy(InData, 0, OutData, 0, Start);
             // FooterSize is negative exactly when this test fails, so the copy runs only with a
             // non-negative count.
-            if (Start + CutLength < InData.Length)
+            if (CutLength < InData.Length - Start)
             {
                 Array.Copy(InData, Start + CutLength, OutData, Start, FooterSize);
             }
@@ -969,6 +969,8 @@ namespace binpaste
         {
             if ((padval < 0) || (padval > 255))
             { Console.WriteLine("[adjust] padval error."); return; }
+            if (sizelen < 0)
+            { Console.WriteLine("[adjust] invalid length."); return; }
 
             FileInfo fi = new FileInfo(InBin);
             byte[] InData;

@@ -29,16 +29,16 @@ namespace D88TOOL
             {
                 // The track argument is "start" or "start-end", for example "3-5" gives StartTrk 3
                 // and EndTrk 5. The pattern is not anchored, so it matches the first run of digits
-                // it finds. If there are no digits, Group 1 is empty and Convert.ToInt32 throws.
+                // it finds. If there are no digits, Group 1 is empty and StrToVal gives -1.
                 m = Regex.Match(args[3], @"(\d+)(-(\d+))?");
                 var diskinfilellname = args[0];
-                var diskno = Convert.ToInt32(args[2]);
-                var StartTrk = Convert.ToInt32(m.Groups[1].Value);
+                var diskno = StrToVal(args[2]);
+                var StartTrk = StrToVal(m.Groups[1].Value);
                 // Group 2 is the optional "-end" part. When it is absent, the range covers a
                 // single track.
-                var EndTrk = m.Groups[2].Value == "" ? StartTrk : Convert.ToInt32(m.Groups[3].Value);
-                var SecN = Convert.ToInt32(args[4]);
-                var NSize = Convert.ToInt32(args[5]);
+                var EndTrk = m.Groups[2].Value == "" ? StartTrk : StrToVal(m.Groups[3].Value);
+                var SecN = StrToVal(args[4]);
+                var NSize = StrToVal(args[5]);
 
                 FuncExpandTrack(diskinfilellname, diskno, StartTrk, EndTrk, SecN, NSize);
                 return;
@@ -971,23 +971,31 @@ namespace D88TOOL
                     {
                         if (fle.Length - n == 0) break;
                         Array.Copy(fle, n, buf, 0, fle.Length - n);
-                        D88CS.D88.D88WriteAllByte(ref SrcDsk,
+                        if (!D88CS.D88.D88WriteAllByte(ref SrcDsk,
                             ref buf,
                             1,
                             NextTrk / 2,
                             (NextTrk & 1) * 8 + s_col + 1,
-                            (int)D88Type, NSize);
+                            (int)D88Type, NSize))
+                        {
+                            Console.WriteLine("書き込みに失敗しました.");
+                            return;
+                        }
                         break;
                     }
                     else
                     {
                         Array.Copy(fle, n, buf, 0, 256);
-                        D88CS.D88.D88WriteAllByte(ref SrcDsk,
+                        if (!D88CS.D88.D88WriteAllByte(ref SrcDsk,
                             ref buf,
                             1,
                             NextTrk / 2,
                             (NextTrk & 1) * 8 + s_col + 1,
-                            (int)D88Type, NSize);
+                            (int)D88Type, NSize))
+                        {
+                            Console.WriteLine("書き込みに失敗しました.");
+                            return;
+                        }
                     }
                 }
 

@@ -103,7 +103,7 @@ namespace D88TOOL
             FileCount = 0;
             SectorCount = 0;
 
-            FreeSec = MaxTrk * MaxSec;
+            FreeSec = (MaxTrk - 1) * MaxSec;
 
             // The directory spans track 0, sectors 12..16, and each sector holds 16 entries, for
             // at most 80 files.
@@ -143,8 +143,8 @@ namespace D88TOOL
                     DS.Add(ds);
                 }
             }
-            // FreeSec subtracts only the sectors claimed by directory entries from MaxTrk*MaxSec,
-            // which is 1280 for 80x16.
+            // FreeSec subtracts only the sectors claimed by directory entries from the data tracks
+            // 1 to MaxTrk-1, which hold 1264 sectors for 80x16.
             FreeSec -= SectorCount;
 
             return true;
@@ -566,6 +566,12 @@ namespace D88TOOL
                 fname += "." + fext;
 
             int[] RNum = FindFile(SrcDsk, fname);
+            // A file whose data could not be read leaves AllFile shorter than DS.
+            if (AllFile.Count != DS.Count)
+            {
+                Console.WriteLine("{0} 読み込みできませんでした.", DiskName);
+                return;
+            }
             if (RNum.Length > 0)
             {   // 見つかれば削除します 上書きではない仕様...
                 for (int i = RNum.Length - 1; i >= 0; i--)

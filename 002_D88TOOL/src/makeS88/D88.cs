@@ -104,8 +104,7 @@ namespace D88CS
 				return DiskType.Unknown;
 			}
 
-			// Only the media byte at 0x1B of the first disk is read; 1D/1DD values are reported as
-			// Unknown even though the enum lists them.
+			// Only the media byte at 0x1B of the first disk is read.
 			if(SrcDsk[0x1b] == 0x00)
 			{
 				return DiskType.Disk2D;
@@ -117,6 +116,14 @@ namespace D88CS
 			else if(SrcDsk[0x1b] == 0x20)
 			{
 				return DiskType.Disk2HD;
+			}
+			else if(SrcDsk[0x1b] == 0x60)
+			{
+				return DiskType.Disk1D;
+			}
+			else if(SrcDsk[0x1b] == 0x66)
+			{
+				return DiskType.Disk1DD;
 			}
 
 			return DiskType.Unknown;
@@ -703,6 +710,7 @@ namespace D88CS
 					if((infile.Length - WriteFileSize) != 0)
 					{
 						System.Console.WriteLine("{0}byteサイズ不足です.",(infile.Length - WriteFileSize));
+						return false;
 					}
 					break;
 				}
@@ -800,6 +808,9 @@ namespace D88CS
 			if((WriteSize - WriteOfs) >= inputsize)
 			{
 				Array.Copy(infile, 0, SrcDsk, csofs + 0x10 /* セクタヘッダー分ずらす */ + WriteOfs, inputsize);
+				// 書き込み情報（書き込み完了トラック）
+				TrackEnd = Track;
+				SectorEnd = Sector;
 				return true;
 			}
 			else
@@ -882,6 +893,7 @@ namespace D88CS
 					if((inputsize - WriteFileSize) != 0)
 					{
 						System.Console.WriteLine("{0}byteサイズ不足です.",(inputsize - WriteFileSize));
+						return false;
 					}
 					break;
 				}
