@@ -31,7 +31,7 @@ namespace D88TOOL
                 // and EndTrk 5. The pattern is not anchored, so it matches the first run of digits
                 // it finds. If there are no digits, Group 1 is empty and StrToVal gives -1.
                 m = Regex.Match(args[3], @"(\d+)(-(\d+))?");
-                var diskinfilellname = args[0];
+                var diskname = args[0];
                 var diskno = StrToVal(args[2]);
                 var StartTrk = StrToVal(m.Groups[1].Value);
                 // Group 2 is the optional "-end" part. When it is absent, the range covers a
@@ -40,7 +40,7 @@ namespace D88TOOL
                 var SecN = StrToVal(args[4]);
                 var NSize = StrToVal(args[5]);
 
-                FuncExpandTrack(diskinfilellname, diskno, StartTrk, EndTrk, SecN, NSize);
+                FuncExpandTrack(diskname, diskno, StartTrk, EndTrk, SecN, NSize);
                 return;
             }
             if (args.Length == 1)
@@ -175,15 +175,15 @@ namespace D88TOOL
             }
             // A sixth argument counts as a write option only if it is one of these tokens. Any
             // other sixth argument is handled by the later cut-out branch.
-            string[] ttArray = { "-FAT", "-FATLOG", "-LOG" };
+            string[] writeOptions = { "-FAT", "-FATLOG", "-LOG" };
             if (args.Length == 5 || 
-                (args.Length == 6         && Array.IndexOf(ttArray, args[5].ToUpper()) != -1)
+                (args.Length == 6         && Array.IndexOf(writeOptions, args[5].ToUpper()) != -1)
                )
             {
                 // Paste2 looks only for the substrings "FAT" and "LOG". "-FATLOG" turns on both
                 // the FAT update and the assembler-style log line.
                 string opt = args.Length == 5 ? "" : args[5].ToUpper();
-                string diskinfilellname = args[0], infile = args[1];
+                string diskname = args[0], infile = args[1];
                 // If parsing fails, the value becomes -1, and the range checks below reject it.
                 int diskno = StrToVal(args[2]), trkno = StrToVal(args[3]), secno = StrToVal(args[4]);
 
@@ -208,7 +208,7 @@ namespace D88TOOL
                 }
 
                 // An NSize of -1 is passed here, unlike the BASIC commands, which pass SectorN.
-                Paste2(diskinfilellname, infile, diskno + 1, trkno, secno, -1, opt);
+                Paste2(diskname, infile, diskno + 1, trkno, secno, -1, opt);
                 return;
             }
 
@@ -435,22 +435,22 @@ namespace D88TOOL
             DiskType D88Type,
             int NSize)
         {
-            int T0S3 = (D88Type == DiskType.Disk1D) ? 18 : 37;
+            int DirTrk = (D88Type == DiskType.Disk1D) ? 18 : 37;
             if (D88CS.D88.D88GetSectorCount(ref SrcDsk,
                  1,
-                 T0S3,
+                 DirTrk,
                  (int)D88Type) != 16)
             {
                 return false;
             }
             int p = D88CS.D88.D88GetSector(ref SrcDsk,
                  1,
-                 T0S3, 14,
+                 DirTrk, 14,
                  (int)D88Type, NSize);
 
             int size = D88CS.D88.D88GetSectorSize(ref SrcDsk,
                 1,
-                T0S3, 14,
+                DirTrk, 14,
                 (int)D88Type, NSize);
             if (p == -1 || size != 256)
             {
@@ -592,14 +592,14 @@ namespace D88TOOL
                     // The directory track is 18 on 1D and 37 otherwise. The FAT has 70 entries on
                     // 1D and 160 otherwise. Each FAT entry stands for one cluster, which is half a
                     // track (8 sectors).
-                    int startTrk1Sec = ((D88Type == DiskType.Disk1D ) ? 18 : 37) ;
-                    int startFAT = ((D88Type == DiskType.Disk1D ) ?  70 : 160);
+                    int DirTrk = ((D88Type == DiskType.Disk1D ) ? 18 : 37) ;
+                    int ClusterCount = ((D88Type == DiskType.Disk1D ) ?  70 : 160);
 
-                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, startTrk1Sec, 13, (int) D88Type, NSize))
+                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, DirTrk, 13, (int) D88Type, NSize))
                         throw new System.FormatException();
-                    // 0xff marks a free cluster. Entries at or above startFAT stay 0 and are never
-                    // searched.
-                    for (int i=0;i<startFAT ;i++ )
+                    // 0xff marks a free cluster. Entries at or above ClusterCount stay 0 and are
+                    // never searched.
+                    for (int i=0;i<ClusterCount ;i++ )
                         FAT[i]=0xff;
                     if (D88Type == DiskType.Disk1D)
                     {
@@ -616,11 +616,11 @@ namespace D88TOOL
                     }
                     // The same FAT is written to sectors 14, 15 and 16. The readers use only
                     // sector 14.
-                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, startTrk1Sec, 14, (int)D88Type, NSize))
+                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, DirTrk, 14, (int)D88Type, NSize))
                                     throw new System.FormatException();
-                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, startTrk1Sec, 15, (int)D88Type, NSize))
+                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, DirTrk, 15, (int)D88Type, NSize))
                                         throw new System.FormatException();
-                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, startTrk1Sec, 16, (int)D88Type, NSize))
+                    if (!D88CS.D88.D88WriteAllByte(ref out_buf, ref FAT, 1, DirTrk, 16, (int)D88Type, NSize))
                                         throw new System.FormatException();
                 }
                 // A bare name gets ".d88" appended. A name with any other extension is kept as
@@ -815,16 +815,16 @@ namespace D88TOOL
                 return;
             }
 
-            int T0S3 = (D88Type == DiskType.Disk1D) ? 18 : 37;
-            int fatpos0 = D88Type == DiskType.Disk1D ? 70 : 160;
+            int DirTrk = (D88Type == DiskType.Disk1D) ? 18 : 37;
+            int ClusterCount = D88Type == DiskType.Disk1D ? 70 : 160;
 
-            if (D88CS.D88.D88GetSectorCount(ref SrcDsk, 1, T0S3, (int)D88Type) != 16)
+            if (D88CS.D88.D88GetSectorCount(ref SrcDsk, 1, DirTrk, (int)D88Type) != 16)
             {
                 Console.WriteLine("ディスクが不正です.");
                 return;
             }
-            int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, T0S3, 14, (int)D88Type, NSize);
-            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, T0S3, 14, (int)D88Type, NSize);
+            int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
+            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
             if (SectorPos == -1 || s != 256)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -837,7 +837,7 @@ namespace D88TOOL
             // is read at a stride of 272, which assumes the sectors are stored in order. This
             // gives 192 entries of 16 bytes: name in bytes 0 to 8, type in byte 9, first cluster
             // in byte 10.
-            int p = D88CS.D88.D88GetSector(ref SrcDsk, 1, T0S3, 1, (int)D88Type, NSize);
+            int p = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 1, (int)D88Type, NSize);
             if (SrcDsk.Length < p + (256 + 16) * 12)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -871,12 +871,12 @@ namespace D88TOOL
 
             }
 
-            int freesector = 0;
-            // Free space is counted as FAT entries equal to 0xff below fatpos0, in clusters. Each
-            // cluster holds 8 × 256 = 2048 bytes.
-            for (int i = 0; i < fatpos0; i++)
+            int freecluster = 0;
+            // Free space is counted as FAT entries equal to 0xff below ClusterCount, in clusters.
+            // Each cluster holds 8 × 256 = 2048 bytes.
+            for (int i = 0; i < ClusterCount; i++)
                 if (FAT[i] == 0xff)
-                    freesector++;
+                    freecluster++;
 
 
             // This tests cmp from the last loop pass. It is true only when the loop ended with a
@@ -889,15 +889,15 @@ namespace D88TOOL
                 {
                     // Frees the old chain. Each entry either links to the next cluster number or
                     // is a terminator with its top three bits set to 110 (0xc0 plus a count).
-                    // RoundCount stops a looping chain after fatpos0 steps. A link into the
+                    // RoundCount stops a looping chain after ClusterCount steps. A link into the
                     // directory-track clusters or past the FAT is treated as corruption.
-                    // Everything freed is added to freesector.
-                    if (RoundCount >= fatpos0 || trk == T0S3 * 2 || trk == T0S3 * 2 + 1)
+                    // Everything freed is added to freecluster.
+                    if (RoundCount >= ClusterCount || trk == DirTrk * 2 || trk == DirTrk * 2 + 1)
                     {
                         Console.WriteLine("FATが壊れています.");
                         return;
                     }
-                    if (ResFAT == false && trk >= fatpos0)
+                    if (ResFAT == false && trk >= ClusterCount)
                     {
                         Console.WriteLine("FATが壊れています.");
                         return;
@@ -915,7 +915,7 @@ namespace D88TOOL
                         trk = t;
                     }
                     RoundCount += 1;
-                    freesector += 1;
+                    freecluster += 1;
                 }
             }
             else
@@ -938,25 +938,25 @@ namespace D88TOOL
                 return;
             }
 
-            if (fle.Length > freesector * 8 * 256)
+            if (fle.Length > freecluster * 8 * 256)
             {
                 Console.WriteLine("空き容量が不足しています.");
                 return;
             }
 
-            // QtJ is the number of clusters needed, and RemSec is the number of sectors used in
-            // the last cluster (1 to 8). For example, 2560 bytes give QtJ = 2559/2048 + 1 = 2 and
-            // RemSec = (2559 % 2048)/256 + 1 = 2.
+            // ClusterTotal is the number of clusters needed, and RemSec is the number of sectors
+            // used in the last cluster (1 to 8). For example, 2560 bytes give ClusterTotal =
+            // 2559/2048 + 1 = 2 and RemSec = (2559 % 2048)/256 + 1 = 2.
             int RemSec = (fle.Length - 1) % 2048 / 256 + 1;
-            int QtJ = (fle.Length - 1) / 2048 + 1;
+            int ClusterTotal = (fle.Length - 1) / 2048 + 1;
             int NextTrk = 0;
             int FirstTrk = 0;
             // Clusters are allocated lowest free first. Cluster n is track n/2, sectors (n&1)*8+1
             // to +8. For example, cluster 5 is track 2, sectors 9 to 16.
-            NextTrk = FirstTrk = Array.IndexOf<byte>(FAT, 0xff, 0, fatpos0);
+            NextTrk = FirstTrk = Array.IndexOf<byte>(FAT, 0xff, 0, ClusterCount);
             int n = 0;
 
-            for (int j = 0; j < QtJ; j++)
+            for (int j = 0; j < ClusterTotal; j++)
             {
                 if (NextTrk == -1)
                 {
@@ -1004,9 +1004,9 @@ namespace D88TOOL
                 // cluster except the last, the terminator is then replaced with a link.
                 FAT[NextTrk] = (byte)(0xc0 | RemSec);
 
-                if (j != QtJ - 1)
+                if (j != ClusterTotal - 1)
                 {
-                    int NewTrk = Array.IndexOf<byte>(FAT, 0xff, 0, fatpos0);
+                    int NewTrk = Array.IndexOf<byte>(FAT, 0xff, 0, ClusterCount);
                     if (NewTrk == -1)
                     {
                         Console.WriteLine("空き容量が不足しています.");
@@ -1038,10 +1038,10 @@ namespace D88TOOL
             bool res = false;
             // All four writes are attempted. Any failure stops the save, so the image file is left
             // untouched.
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref Dir, 1, T0S3, 1, (int)D88Type, NSize))) res = true;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, T0S3, 14, (int)D88Type, NSize))) res = true;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, T0S3, 15, (int)D88Type, NSize))) res = true;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, T0S3, 16, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref Dir, 1, DirTrk, 1, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, DirTrk, 14, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, DirTrk, 15, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, DirTrk, 16, (int)D88Type, NSize))) res = true;
 
             if (res)
             {
@@ -1128,15 +1128,15 @@ namespace D88TOOL
             }
 
 
-            int T0S3 = (D88Type == DiskType.Disk1D) ? 18 : 37;
-            int fatpos0 = (D88Type == DiskType.Disk1D) ? 70 : 160;
-            if (D88CS.D88.D88GetSectorCount(ref SrcDsk, 1, T0S3, (int)D88Type) != 16)
+            int DirTrk = (D88Type == DiskType.Disk1D) ? 18 : 37;
+            int ClusterCount = (D88Type == DiskType.Disk1D) ? 70 : 160;
+            if (D88CS.D88.D88GetSectorCount(ref SrcDsk, 1, DirTrk, (int)D88Type) != 16)
             {
                 Console.WriteLine("ディスクが不正です.");
                 return false;
             }
-            int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, T0S3, 14, (int)D88Type, NSize);
-            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, T0S3, 14, (int)D88Type, NSize);
+            int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
+            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
             if (SectorPos == -1 || s != 256)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -1145,7 +1145,7 @@ namespace D88TOOL
             byte[] FAT = new byte[256];
             Array.Copy(SrcDsk, SectorPos + 16, FAT, 0, 256);
 
-            int p = D88CS.D88.D88GetSector(ref SrcDsk, 1, T0S3, 1, (int)D88Type, NSize);
+            int p = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 1, (int)D88Type, NSize);
             if (SrcDsk.Length < p + (256 + 16) * 12)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -1190,12 +1190,12 @@ namespace D88TOOL
             int RoundCount = 0;
             while (!ResFAT)
             {
-                if (RoundCount >= fatpos0 || trk == T0S3 * 2 || trk == T0S3 * 2 + 1)
+                if (RoundCount >= ClusterCount || trk == DirTrk * 2 || trk == DirTrk * 2 + 1)
                 {
                     Console.WriteLine("FATが壊れています.");
                     return false;
                 }
-                if (ResFAT == false && trk >= fatpos0)
+                if (ResFAT == false && trk >= ClusterCount)
                 {
                     Console.WriteLine("FATが壊れています.");
                     return false;
@@ -1215,10 +1215,10 @@ namespace D88TOOL
             }
 
             bool res = false;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref Dir, 1, T0S3, 1, (int)D88Type, NSize))) res = true;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, T0S3, 14, (int)D88Type, NSize))) res = true;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, T0S3, 15, (int)D88Type, NSize))) res = true;
-            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, T0S3, 16, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref Dir, 1, DirTrk, 1, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, DirTrk, 14, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, DirTrk, 15, (int)D88Type, NSize))) res = true;
+            if (!(D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FAT, 1, DirTrk, 16, (int)D88Type, NSize))) res = true;
 
 
             if (res)
@@ -1302,15 +1302,15 @@ namespace D88TOOL
                 return;
             }
 
-            int T0S3 = (D88Type == DiskType.Disk1D) ? 18 : 37;
-            int fatpos0 = (D88Type == DiskType.Disk1D) ? 70 : 160;
-            if (D88CS.D88.D88GetSectorCount(ref SrcDsk, 1, T0S3, (int)D88Type) != 16)
+            int DirTrk = (D88Type == DiskType.Disk1D) ? 18 : 37;
+            int ClusterCount = (D88Type == DiskType.Disk1D) ? 70 : 160;
+            if (D88CS.D88.D88GetSectorCount(ref SrcDsk, 1, DirTrk, (int)D88Type) != 16)
             {
                 Console.WriteLine("ディスクが不正です.");
                 return;
             }
-            int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, T0S3, 14, (int)D88Type, NSize);
-            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, T0S3, 14, (int)D88Type, NSize); ;
+            int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
+            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize); ;
             if (SectorPos == -1 || s != 256)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -1319,7 +1319,7 @@ namespace D88TOOL
             byte[] FAT = new byte[256];
             Array.Copy(SrcDsk, SectorPos + 16, FAT, 0, 256);
 
-            int p = D88CS.D88.D88GetSector(ref SrcDsk, 1, T0S3, 1, (int)D88Type, NSize);
+            int p = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 1, (int)D88Type, NSize);
             if (SrcDsk.Length < p + (256 + 16) * 12)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -1334,7 +1334,7 @@ namespace D88TOOL
 
             int stype = 0;
             int trk = 0;
-            int freesector = fatpos0 - 2;
+            int freecluster = ClusterCount - 2;
             for (int i = 0; i < 192; i++)
             {
                 if (Dir[i * 16] != 0X00 && Dir[i * 16] != 0XFF)
@@ -1349,10 +1349,10 @@ namespace D88TOOL
                     int seccount = 1;
 
                     // Counts clusters in the chain up to and including the terminator. There are
-                    // at most fatpos0 - 2 steps, so a looping chain cannot hang the listing.
-                    for (int j = 0; j < fatpos0 - 2; j++)
+                    // at most ClusterCount - 2 steps, so a looping chain cannot hang the listing.
+                    for (int j = 0; j < ClusterCount - 2; j++)
                     {
-                        if (trk >= fatpos0 || trk == T0S3 * 2 || trk == T0S3 * 2 + 1) { Console.WriteLine("FATが壊れています."); return; }
+                        if (trk >= ClusterCount || trk == DirTrk * 2 || trk == DirTrk * 2 + 1) { Console.WriteLine("FATが壊れています."); return; }
                         if ((FAT[trk] & 0xe0) == 0xc0)
                         {
                             break;
@@ -1363,7 +1363,7 @@ namespace D88TOOL
                             seccount++;
                         }
                     }
-                    freesector -= seccount;
+                    freecluster -= seccount;
 
 
                     string typestr = "???";
@@ -1383,8 +1383,8 @@ namespace D88TOOL
             }
 
             Console.WriteLine("-------------------");
-            Console.WriteLine("Cluser ({0}/{1})", (fatpos0 - 2 - freesector), fatpos0 - 2);
-            Console.WriteLine("Free ({0:#,0}) bytes", freesector * 8 * 256);
+            Console.WriteLine("Cluser ({0}/{1})", (ClusterCount - 2 - freecluster), ClusterCount - 2);
+            Console.WriteLine("Free ({0:#,0}) bytes", freecluster * 8 * 256);
         }
 
         /// <summary>
