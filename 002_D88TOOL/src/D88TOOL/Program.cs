@@ -562,16 +562,16 @@ namespace D88TOOL
                         else
                         {
                             out_buf[(trackoffset) + i * (4096 / 16 + 16) + 0] = (byte)t;
-                            out_buf[(trackoffset) + i * (4096 / 16 + 16) + 1] = (byte)0;
+                            out_buf[(trackoffset) + i * (4096 / 16 + 16) + 1] = 0;
                         }
                         // Each sector header holds cylinder, head, sector number (1 to 16), size
                         // code 1, and 16 sectors per track. Byte 14 is 0 and byte 15 is 1, and the
                         // 256 data bytes follow at +16.
                         out_buf[(trackoffset) + i * (4096 / 16 + 16) + 2] = (byte)(i + 1);
-                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 3] = (byte)(1);
-                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 4] = (byte)(16);
-                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 14] = (byte)(0);
-                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 15] = (byte)(1);
+                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 3] = 1;
+                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 4] = 16;
+                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 14] = 0;
+                        out_buf[(trackoffset) + i * (4096 / 16 + 16) + 15] = 1;
                         for (int j = 0; j < 256; j++)
                         {
                             out_buf[688 + (4096 + 256) * t + i * (256 + 16) + 16 + j] = 0xff;
@@ -759,7 +759,7 @@ namespace D88TOOL
                     for (int i = 0; i < fle.Length; i++)
                     {
                         fle[i] = 0x20;
-                    };
+                    }
                 }
 
                 Array.Copy(srcfle, 0, fle, 0, fi.Length);
@@ -864,7 +864,6 @@ namespace D88TOOL
                 if (cmp == enFileName.Length)
                 {
                     filenameindex = i;
-                    int stype = Dir[i * 16 + 9];
                     trk = Dir[i * 16 + 10];
                     break;
                 }
@@ -904,7 +903,7 @@ namespace D88TOOL
                     }
 
 
-                    var t = (int)FAT[trk] & 0xff;
+                    var t = FAT[trk] & 0xff;
                     FAT[trk] = 0xff;
                     if ((t & 0xe0) == 0xc0)
                     {
@@ -1160,7 +1159,6 @@ namespace D88TOOL
 
             // This starts at 0, not -1. The result is checked through cmp below instead.
             int filenameindex = 0;
-            int stype = 0;
             int trk = 0;
             int cmp = 0;
             for (int i = 0; i < 192; i++)
@@ -1172,7 +1170,6 @@ namespace D88TOOL
                 if (cmp == enFileName.Length)
                 {
                     filenameindex = i;
-                    stype = Dir[i * 16 + 9];
                     trk = Dir[i * 16 + 10];
                     break;
                 }
@@ -1201,7 +1198,7 @@ namespace D88TOOL
                     return false;
                 }
 
-                var t = (int)FAT[trk] & 0xff;
+                var t = FAT[trk] & 0xff;
                 FAT[trk] = 0xff;
                 if ((t & 0xe0) == 0xc0)
                 {
@@ -1310,7 +1307,7 @@ namespace D88TOOL
                 return;
             }
             int SectorPos = D88CS.D88.D88GetSector(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
-            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize); ;
+            int s = D88CS.D88.D88GetSectorSize(ref SrcDsk, 1, DirTrk, 14, (int)D88Type, NSize);
             if (SectorPos == -1 || s != 256)
             {
                 Console.WriteLine("ディスクが不正です.");
@@ -1370,7 +1367,6 @@ namespace D88TOOL
                     if (stype == 0x00) typestr = "ASC";
                     if (stype == 0x01) typestr = "BIN";
                     if (stype == 0x80) typestr = "BAS";
-                    enc.GetString(enFileName);
                     try
                     {
                         Console.WriteLine("{0} {1,3} {2}", enc.GetString(enFileName), seccount, typestr);
