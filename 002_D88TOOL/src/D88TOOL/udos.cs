@@ -15,7 +15,7 @@ namespace D88TOOL
     {
         public static List<DirStruct> DS = new List<DirStruct>();
 
-        private const int SectorN = 1; // 128 * (2 ^ Sector)
+        private const int DiskNo = 1; // ディスク番号(1から)
         public struct DirStruct
         {
             public string FileName;
@@ -72,7 +72,7 @@ namespace D88TOOL
             // Probing with 0 comes first, and 0x60 is tried only when that does not report 80
             // tracks; there 40 means 1D and 80 means 1DD. Anything else stays Unknown and fails.
             // MaxTrk and MaxSec are shared statics that later steps read.
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -80,13 +80,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -109,7 +109,7 @@ namespace D88TOOL
             // at most 80 files.
             for (int t = 0; t < 5; t++)
             {
-                int sp = D88CS.D88.D88GetSector(ref SrcDsk, SectorN, 0, 12 + t, (int)disktype, 1);
+                int sp = D88CS.D88.D88GetSector(ref SrcDsk, DiskNo, 0, 12 + t, (int)disktype, 1);
                 if (sp == -1)
                     return false;
                 for (int i = 0; i < 16; i++)
@@ -134,8 +134,8 @@ namespace D88TOOL
                     // The size is 24-bit little-endian. Bytes 0x34,0x12,0x00 give 0x1234 = 4660
                     // bytes: 18 full sectors plus one partial, so Use = 19.
                     ds.FileSize = (SrcDsk[sp + (16 + i * 16) + 13] << 16) + (SrcDsk[sp + (16 + i * 16) + 12] << 8) + (SrcDsk[sp + (16 + i * 16) + 11]);
-                    ds.Trk = (int)SrcDsk[sp + (16 + i * 16) + 14];
-                    ds.Sec = (int)SrcDsk[sp + (16 + i * 16) + 15];
+                    ds.Trk = SrcDsk[sp + (16 + i * 16) + 14];
+                    ds.Sec = SrcDsk[sp + (16 + i * 16) + 15];
                     int Use = (ds.FileSize >> 8) + (ds.FileSize % 256 == 0 ? 0 : 1);
                     FileCount++;
                     SectorCount += Use;
@@ -163,7 +163,7 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -171,13 +171,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -203,7 +203,7 @@ namespace D88TOOL
                 byte[] _FileData = new byte[256 * s];
                 for (int i = 0; i < s; i++)
                 {
-                    int sp = D88CS.D88.D88GetSector(ref SrcDsk, SectorN, trk, sec, (int)disktype, 1);
+                    int sp = D88CS.D88.D88GetSector(ref SrcDsk, DiskNo, trk, sec, (int)disktype, 1);
                     if (sp == -1)
                         return false;
                     Array.Copy(SrcDsk, (sp + 16), _FileData, i * 256, 256);
@@ -234,7 +234,7 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -242,13 +242,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -285,7 +285,7 @@ namespace D88TOOL
 
                 int s = (DS[fc].FileSize >> 8) + (DS[fc].FileSize % 256 == 0 ? 0 : 1);
 
-                if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FileData, SectorN, trk, sec, (int)disktype, 1))
+                if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FileData, DiskNo, trk, sec, (int)disktype, 1))
                     return false;
                 // GetShortPath caps the base at 8 characters and the extension at 3 after the dot,
                 // and the padding raises them to exactly 8 and 3. The 8- and 3-byte copies below
@@ -317,7 +317,7 @@ namespace D88TOOL
                 de++;
             }
 
-            if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirEntry, SectorN, 0, 12, (int)disktype, 1))
+            if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirEntry, DiskNo, 0, 12, (int)disktype, 1))
                 return false;
 
             return true;
@@ -797,7 +797,7 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -805,13 +805,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -864,7 +864,7 @@ namespace D88TOOL
                 if (FileData.Length % 256 != 0)
                     Use++;
 
-                if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FileData, SectorN, Trk, Sec, (int)disktype, 1))
+                if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref FileData, DiskNo, Trk, Sec, (int)disktype, 1))
                 {
                     Console.WriteLine("書き込みできませんでした.");
                     return;
@@ -902,7 +902,7 @@ namespace D88TOOL
                 }
                 de++;
             }
-            if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirEntry, SectorN, 0, 12, (int)disktype, 1))
+            if (!D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirEntry, DiskNo, 0, 12, (int)disktype, 1))
                 return;
 
             try
