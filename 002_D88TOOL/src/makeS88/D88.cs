@@ -433,10 +433,10 @@ namespace D88CS
 		{
 			int offset = 0;
 			int disksize;
-			int samplenum;
+			int secnum;
 			int interval;
-			uint tracksample;
-			int samplesize;
+			uint trackstart;
+			int secsize;
 
 			if(Disk < 1 || Track < 0 || Sector < 1 || Track >= 164)
 			{
@@ -477,50 +477,50 @@ namespace D88CS
 			}
 
 			// トラックポインタからトラック分のポインタを取得する
-			tracksample = BitConverter.ToUInt32(SrcDsk, offset + 0x20 + (Track * interval));
+			trackstart = BitConverter.ToUInt32(SrcDsk, offset + 0x20 + (Track * interval));
 
 			// セクタ数を取得する
-			samplenum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
-			if(samplenum <= 0 || samplenum < Sector)
+			secnum = D88GetSectorCount(ref SrcDsk, Disk, Track, D88Type);
+			if(secnum <= 0 || secnum < Sector)
 			{
 				// セクタ数を超えてたら無理
 				return -1;
 			}
 
 			// 指定セクタをセクタポインタから探す
-			int samplestart = offset + (int)tracksample;
-			for(int i = 0;i < samplenum;i++)
+			int secstart = offset + (int)trackstart;
+			for(int i = 0;i < secnum;i++)
 			{
 				// セクタ数が取得出来ない
-				if(samplestart + 15 >= SrcDsk.Length)
+				if(secstart + 15 >= SrcDsk.Length)
 				{
 					return -1;
 				}
 				// セクタサイズを取得
-				samplesize = SrcDsk[samplestart + 14] + (SrcDsk[samplestart + 15] << 8) + 0x10;
+				secsize = SrcDsk[secstart + 14] + (SrcDsk[secstart + 15] << 8) + 0x10;
 
 				// 指定セクタだったら
-				if(SrcDsk[samplestart + 2] == Sector && (NSize == -1 || SrcDsk[samplestart + 3] == NSize))
+				if(SrcDsk[secstart + 2] == Sector && (NSize == -1 || SrcDsk[secstart + 3] == NSize))
 				{
 					// 指定セクタがデータ領域を超えてたらエラー
-					if((int)(samplestart + samplesize) > (offset + disksize))
+					if((secstart + secsize) > (offset + disksize))
 					{
 						return -1;
 					}
 
 					// The result points at the sector header; callers add 0x10 to reach the data.
-					return samplestart;
+					return secstart;
 				}
 
 				// 次のセクターへ
-				samplestart += samplesize;
+				secstart += secsize;
 
 				// 指定セクターまで辿り着く前にセクタが終了してたらエラー
-				if(samplestart >= SrcDsk.Length)
+				if(secstart >= SrcDsk.Length)
 				{
 					return -1;
 				}
-				if(samplestart >= (offset + disksize))
+				if(secstart >= (offset + disksize))
 				{
 					return -1;
 				}
@@ -573,11 +573,11 @@ namespace D88CS
 			ssize = SrcDsk[sofs + 14] + (SrcDsk[sofs + 15] << 8);
 
 			// 指定セクタがデータ領域を超えてたらエラー
-			if((int)(sofs + ssize) >= SrcDsk.Length)
+			if((sofs + ssize) >= SrcDsk.Length)
 			{
 				return -1;
 			}
-			if((int)(sofs + ssize) >= (D88GetDiskOffset(ref SrcDsk, Disk) + D88GetDiskSize(ref SrcDsk, Disk)))
+			if((sofs + ssize) >= (D88GetDiskOffset(ref SrcDsk, Disk) + D88GetDiskSize(ref SrcDsk, Disk)))
 			{
 				return -1;
 			}
