@@ -793,7 +793,7 @@ namespace binpaste
 
             if (CpSize.ToUpper() == "B")
             {
-                CpTarget = (byte)InData[Start];
+                CpTarget = InData[Start];
             }
             if (CpSize.ToUpper() == "W")
             {
