@@ -329,11 +329,11 @@ namespace D88TOOL
             }
 
             // Disk type detection, repeated in every command. If D88CS counts 78 to 82 tracks as
-            // type 0x00 and two sides, the image is 2D. Otherwise the tracks are counted as type
-            // 0x60 (96) on one side: 35 to 40 tracks means 1D, and 77 to 80 tracks means 1DD. Any
+            // type Disk2D and two sides, the image is 2D. Otherwise the tracks are counted as type
+            // Disk1D on one side: 35 to 40 tracks means 1D, and 77 to 80 tracks means 1DD. Any
             // other image is rejected.
             DiskType D88Type = DiskType.Unknown;
-            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 0);
+            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D);
             if (trackN >= 78 && trackN <= 82
                 && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 2)
             {
@@ -341,7 +341,7 @@ namespace D88TOOL
             }
             else
             {
-                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 96);
+                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D);
                 if (trackN >= 35 && trackN <= 40
                     && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 1)
                 {
@@ -789,7 +789,7 @@ namespace D88TOOL
             }
 
             DiskType D88Type = DiskType.Unknown;
-            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 0);
+            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D);
             if (trackN >= 78 && trackN <= 82
                 && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 2)
             {
@@ -797,7 +797,7 @@ namespace D88TOOL
             }
             else
             {
-                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 96);
+                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D);
                 if (trackN >= 35 && trackN <= 40
                     && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 1)
                 {
@@ -1100,7 +1100,7 @@ namespace D88TOOL
             }
 
             DiskType D88Type = DiskType.Unknown;
-            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 0);
+            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D);
             if (trackN >= 78 && trackN <= 82
                 && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 2)
             {
@@ -1108,7 +1108,7 @@ namespace D88TOOL
             }
             else
             {
-                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 96);
+                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D);
                 if (trackN >= 35 && trackN <= 40
                     && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 1)
                 {
@@ -1273,7 +1273,7 @@ namespace D88TOOL
             }
 
             DiskType D88Type = DiskType.Unknown;
-            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 0);
+            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D);
             if (trackN >= 78 && trackN <= 82
                 && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 2)
             {
@@ -1281,7 +1281,7 @@ namespace D88TOOL
             }
             else
             {
-                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 96);
+                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D);
                 if (trackN >= 35 && trackN <= 40
                     && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 1)
                 {
@@ -1498,7 +1498,7 @@ namespace D88TOOL
             }
 
             DiskType D88Type = DiskType.Unknown;
-            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 0);
+            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D);
             if (trackN >= 78 && trackN <= 82
                 && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 2)
             {
@@ -1506,7 +1506,7 @@ namespace D88TOOL
             }
             else
             {
-                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 96);
+                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D);
                 if (trackN >= 35 && trackN <= 40
                     && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 1)
                 {
@@ -1634,7 +1634,7 @@ namespace D88TOOL
                 return;
             }
             DiskType D88Type = DiskType.Unknown;
-            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 0);
+            var trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D);
             if (trackN >= 78 && trackN <= 82
                 && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 2)
             {
@@ -1642,7 +1642,7 @@ namespace D88TOOL
             }
             else
             {
-                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, 96);
+                trackN = D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D);
                 if (trackN >= 35 && trackN <= 40
                     && D88CS.D88.D88GetSideCount(ref SrcDsk, 1) == 1)
                 {

@@ -69,10 +69,10 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            // Probing with 0 comes first, and 0x60 is tried only when that does not report 80
-            // tracks; there 40 means 1D and 80 means 1DD. Anything else stays Unknown and fails.
-            // MaxTrk and MaxSec are shared statics that later steps read.
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
+            // Probing with Disk2D comes first, and Disk1D is tried only when that does not report
+            // 80 tracks; there 40 means 1D and 80 means 1DD. Anything else stays Unknown and
+            // fails. MaxTrk and MaxSec are shared statics that later steps read.
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk2D) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -80,13 +80,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -163,7 +163,7 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk2D) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -171,13 +171,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -234,7 +234,7 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk2D) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -242,13 +242,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
@@ -797,7 +797,7 @@ namespace D88TOOL
 
             DiskType disktype = DiskType.Unknown;
 
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0) == 80)
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk2D) == 80)
             {   // 2D/2DD
                 disktype = DiskType.Disk2D;
                 MaxTrk = 80;
@@ -805,13 +805,13 @@ namespace D88TOOL
             }
             else
             {
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 40)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 40)
                 {   // 1D
                     disktype = DiskType.Disk1D;
                     MaxTrk = 40;
                     MaxSec = 16;
                 }
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, 0x60) == 80)
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, DiskNo, (int)DiskType.Disk1D) == 80)
                 {   // 1DD
                     disktype = DiskType.Disk1DD;
                     MaxTrk = 80;
