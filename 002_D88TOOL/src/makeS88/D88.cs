@@ -291,7 +291,7 @@ namespace D88CS
 			for(int i = 0;i < 164;i++)
 			{
 				// 3D/3DDの時は一つ飛ばしでトラックポインタがすすむ
-				if((D88Type == 0x60 || D88Type == 0x66) && (i % 2) == 1)
+				if((D88Type == (int)DiskType.Disk1D || D88Type == (int)DiskType.Disk1DD) && (i % 2) == 1)
 				{
 					continue;
 				}
@@ -381,8 +381,8 @@ namespace D88CS
 
 			switch(D88Type)
 			{
-				case 0x60:
-				case 0x66:
+				case (int)DiskType.Disk1D:
+				case (int)DiskType.Disk1DD:
 					interval = 8;
 					break;
 				default:
@@ -467,8 +467,8 @@ namespace D88CS
 
 			switch(D88Type)
 			{
-				case 0x60:
-				case 0x66:
+				case (int)DiskType.Disk1D:
+				case (int)DiskType.Disk1DD:
 					interval = 8;
 					break;
 				default:
@@ -972,7 +972,7 @@ namespace D88CS
 				return false;
 			}
 
-			int interval = (D88Type == 0x60 || D88Type == 0x66) ? 8 : 4;
+			int interval = (D88Type == (int)DiskType.Disk1D || D88Type == (int)DiskType.Disk1DD) ? 8 : 4;
 			int trackstart = (int)BitConverter.ToUInt32(SrcDsk, offset + 0x20 + (Track * interval));
 
 			// 今のトラックの長さ(ヘッダー込み)
